@@ -116,8 +116,8 @@ namespace Galravo.XmlToolsLibrary
         foreach (XmlNode xmlNode in xmlNodeList)
         {
           // Text children are not given their own row. They are appended to the parent row and
-          // become its Content. If there are several text parts, the row text collects all of
-          // them, but Content keeps only the last one.
+          // to its Content. If there are several text parts, the row text and Content both
+          // collect all of them, in order.
           if (xmlNode.NodeType == XmlNodeType.Text)
           {
             if (parentTreeNode.Tag is XmlTreeNodeDetails)
@@ -125,7 +125,7 @@ namespace Galravo.XmlToolsLibrary
               var nodeDetails = parentTreeNode.Tag as XmlTreeNodeDetails;
               var elementName = " " + xmlNode.InnerText;
               parentTreeNode.Text = parentTreeNode.Text + elementName;
-              nodeDetails.Content = elementName;
+              nodeDetails.Content += elementName;
               UpdateNodeWidth(nodeDetails);
             }
           }
