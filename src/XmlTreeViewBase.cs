@@ -172,7 +172,7 @@ namespace Galravo.XmlToolsLibrary
       RectangleF availableRect = e.Node.Bounds;
       // Set the width of the node if not done before.
       if (nodeDetails.WidthIsDirty)
-        nodeDetails.Width = (int)MeasureCustomNode(e.Graphics, nodeDetails) + nodeTextPad.Horizontal;
+        nodeDetails.Width = (int)MeasureCustomNode(e.Graphics, nodeDetails);
 
       // Paint the background appropriately for a selected node
       if ((e.State & TreeNodeStates.Focused) != 0)
@@ -186,7 +186,7 @@ namespace Galravo.XmlToolsLibrary
         e.Graphics.FillRectangle(Focused ? SystemBrushes.Highlight : noFocusBkBrush, availableRect.Left - nodeTextPad.Left, availableRect.Top, nodeDetails.Width + nodeTextPad.Horizontal, availableRect.Height);
 
         if (availableRect.Left + nodeDetails.Width + nodeTextPad.Right < ClientRectangle.Right)
-          e.Graphics.FillRectangle(backBrush, availableRect.Left + nodeDetails.Width, availableRect.Y, ClientRectangle.Right - availableRect.Left, availableRect.Height);
+          e.Graphics.FillRectangle(backBrush, availableRect.Left + nodeDetails.Width + nodeTextPad.Right, availableRect.Y, ClientRectangle.Right - availableRect.Left, availableRect.Height);
       }
       else
         e.Graphics.FillRectangle(backBrush, 0, e.Node.Bounds.Y, ClientRectangle.Width, e.Node.Bounds.Height);
