@@ -74,9 +74,9 @@ namespace Galravo.XmlToolsLibrary
           tn.EnsureVisible();
         }
       }
-      catch (XmlException xMLEx)
+      catch (XmlException xmlEx)
       {
-        MessageBox.Show(xMLEx.Message);
+        MessageBox.Show(xmlEx.Message);
       }
       catch (Exception genEx)
       {
@@ -123,9 +123,9 @@ namespace Galravo.XmlToolsLibrary
             if (parentTreeNode.Tag is XmlTreeNodeDetails)
             {
               var nodeDetails = parentTreeNode.Tag as XmlTreeNodeDetails;
-              var elementName = " " + xmlNode.InnerText;
-              parentTreeNode.Text = parentTreeNode.Text + elementName;
-              nodeDetails.Content += elementName;
+              var textContent = " " + xmlNode.InnerText;
+              parentTreeNode.Text = parentTreeNode.Text + textContent;
+              nodeDetails.Content += textContent;
               UpdateNodeWidth(nodeDetails);
             }
           }
