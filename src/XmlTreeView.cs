@@ -112,8 +112,7 @@ namespace Galravo.XmlToolsLibrary
     {
       if (parentXmlNode.HasChildNodes)
       {
-        XmlNodeList xmlNodeList = parentXmlNode.ChildNodes;
-        foreach (XmlNode xmlNode in xmlNodeList)
+        foreach (XmlNode xmlNode in parentXmlNode.ChildNodes)
         {
           // Text children are not given their own row. They are appended to the parent row and
           // to its Content. If there are several text parts, the row text and Content both
@@ -167,11 +166,10 @@ namespace Galravo.XmlToolsLibrary
       {
         foreach (XmlAttribute xmlAttribute in xmlNode.Attributes)
         {
-          var attributeTag = new StringBuilder();
           // For example, an attribute id="7" becomes " [id = 7]". The leading space separates it
           // from the text before it when drawn.
-          attributeTag.Append(" [" + xmlAttribute.Name + " = " + xmlAttribute.InnerText + "]");
-          details.Attributes.Add(attributeTag.ToString());
+          var attributeTag = " [" + xmlAttribute.Name + " = " + xmlAttribute.InnerText + "]";
+          details.Attributes.Add(attributeTag);
           // This shows the attribute name and value as a single long text string
           treeNodeText.Append(attributeTag);
           UpdateNodeWidth(details);

@@ -93,8 +93,7 @@ namespace Galravo.XmlToolsLibrary
     {
       base.OnMouseDown(e);
 
-      TreeViewHitTestInfo hti = HitTest(e.Location);
-      mouseDownNode = hti.Node;
+      mouseDownNode = HitTest(e.Location).Node;
     }
 
     protected override void OnMouseUp(MouseEventArgs e)
