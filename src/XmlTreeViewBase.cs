@@ -220,11 +220,11 @@ namespace Galravo.XmlToolsLibrary
     }
 
     private void DrawElement(Graphics g, string element, ref RectangleF availableRect, Color foreColor)
-       {
+    {
       // This must be measured with the same format used to draw it, or availableRect would drift
       // away from the drawn text.
       var textSize = g.MeasureString(element, Font, int.MaxValue, format);
-         // Create a brush with which to draw the text.
+      // Create a brush with which to draw the text.
       using (SolidBrush textBrush = new(foreColor))
       {
         // Draw the text.
