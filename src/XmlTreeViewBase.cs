@@ -19,7 +19,7 @@ namespace Galravo.XmlToolsLibrary
     private readonly Color attributeColor = Color.Red;
     private readonly Color highlightAttributeColor = Color.LightSalmon;
 
-    // Colors to paint the text of attribute values.
+    // Colors to paint the text content of elements.
     private readonly Color contentColor = Color.Green;
     private readonly Color highlightContentColor = Color.LawnGreen;
 
