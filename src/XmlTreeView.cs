@@ -119,9 +119,8 @@ namespace Galravo.XmlToolsLibrary
           // collect all of them, in order.
           if (xmlNode.NodeType == XmlNodeType.Text)
           {
-            if (parentTreeNode.Tag is XmlTreeNodeDetails)
+            if (parentTreeNode.Tag is XmlTreeNodeDetails nodeDetails)
             {
-              var nodeDetails = parentTreeNode.Tag as XmlTreeNodeDetails;
               var textContent = " " + xmlNode.InnerText;
               parentTreeNode.Text = parentTreeNode.Text + textContent;
               nodeDetails.Content += textContent;
